@@ -1,0 +1,14 @@
+namespace Elrivia.Update;
+
+/// <summary>Where a check or an update currently is, for UI that wants to show it.</summary>
+public enum UpdateStage { Checking, Verifying, Downloading, Assembling, Installing, Done }
+
+/// <summary>Where an installed build's files come from.</summary>
+public interface IContentSource
+{
+    /// <summary>The bytes at a request path (manifest, version, signature, or chunk).</summary>
+    Task<byte[]> GetAsync(string relativePath, CancellationToken ct);
+
+    /// <summary>The address a log line may echo for a request path.</summary>
+    string PublicUrl(string relativePath);
+}

@@ -130,7 +130,7 @@ namespace Elrivia.Update
             WriteAtomic(Local(FileCacheFile), JsonSerializer.SerializeToUtf8Bytes(cache));
 
         /// <summary>What has to happen to make the folder be this build. Nothing is written.</summary>
-        public async Task<UpdatePlan> PlanAsync(Manifest target, bool fullVerify, IProgress<UpdateProgress>? progress, CancellationToken ct)
+        public async Task<UpdatePlan> PlanAsync(Manifest target, bool verifyEverything, IProgress<UpdateProgress>? progress, CancellationToken ct)
         {
             // Renames are applied before the installed manifest is loaded, so a moved file is
             // diffed under its new path instead of showing up as one delete and one download.
@@ -148,8 +148,8 @@ namespace Elrivia.Update
                 // rebuilt without being read.
                 if (!fi.Exists || fi.Length != f.Size) { plan.FilesToWrite.Add(f); continue; }
                 // The fast path needs size, mtime and the expected hash all to match the cache;
-                // fullVerify skips it so every file is hashed again.
-                if (!fullVerify && cache.TryGetValue(f.Path, out var seen)
+                // verifyEverything skips it so every file is hashed again.
+                if (!verifyEverything && cache.TryGetValue(f.Path, out var seen)
                     && seen.Size == fi.Length && seen.MtimeTicks == fi.LastWriteTimeUtc.Ticks && seen.Sha256 == f.Sha256)
                     continue; // proven: nothing was touched since it was confirmed at this hash
 
@@ -499,7 +499,7 @@ namespace Elrivia.Update
             EnsureState();
             var moved = LegacyLayout.AdoptRenamedEntries(_root, target.Files.Select(f => f.Path), Log);
             if (moved.Count == 0) return moved;
-            var map = moved.ToDictionary(m => m.Old, m => m.New, StringComparer.Ordinal);
+            var map = moved.ToDictionary(m => m.From, m => m.To, StringComparer.Ordinal);
             string Retarget(string p)
             {
                 // Only the first path segment is looked up, so a renamed folder carries everything

@@ -12,3 +12,9 @@ public interface IContentSource
     /// <summary>The address a log line may echo for a request path.</summary>
     string PublicUrl(string relativePath);
 }
+
+public readonly record struct UpdateProgress(UpdateStage Stage, long Done, long Total, string? Detail)
+{
+    /// <summary>Done over Total in 0..1; 0 while the total is still unknown.</summary>
+    public double Fraction => Total > 0 ? Math.Clamp((double)Done / Total, 0, 1) : 0;
+}

@@ -22,6 +22,11 @@ public static class TrustedKeys
     [
 
         "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEQ6pdyNIf2KrTHrbem74VSzScypcagepURj8xHywHwidRSX7x+8VB16+M8RfywL3+r1Q0vGRFhX2o3mBfKow7xg==",
+#if DEBUG
+        // The development key, trusted by Debug builds only, so the stand-in store and the tests can sign
+        // without the production key; its private half is stubs/dev-signing-key.pem.
+        "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEioVb/b0UYtzFPHoJKW7ivh3DadAINBe+74ZJkVf6n/DRmhTdFLy6hmzeotdnm65TXZE8VJxST3VyI58RbhF4kg==",
+#endif
     ];
 
 }

@@ -569,7 +569,7 @@ public sealed partial class MainWindow : Window
         _progress.Value = p.Fraction * 1000;
         switch (p.Stage)
         {
-            case UpdateStage.Checking:
+            case UpdateStage.Verifying:
                 _status.Text = "Checking game files…";
                 _detail.Text = Format.Bytes(p.Done) + " of " + Format.Bytes(p.Total);
                 break;
@@ -624,7 +624,7 @@ public sealed partial class MainWindow : Window
         {
             try
             {
-                var json = await http.GetStringAsync("https://game-site.example/status.json");
+                var json = await http.GetStringAsync(_env.Settings.StatusUrl);
                 using var doc = JsonDocument.Parse(json);
                 // A missing "ok" property counts as offline, and a missing "online" count as 0.
                 var ok = doc.RootElement.TryGetProperty("ok", out var okProp) && okProp.GetBoolean();

@@ -78,7 +78,7 @@ public static class SelfUpdater
         }
     }
 
-    private static bool SamePath(string? a, string? b)
+    internal static bool SamePath(string? a, string? b)
         => !string.IsNullOrEmpty(a) && !string.IsNullOrEmpty(b)
             && string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), OperatingSystem.IsWindows()
                 ? StringComparison.OrdinalIgnoreCase

@@ -30,7 +30,8 @@ public sealed class TestStore : IDisposable
     /// <summary>The stand-in server's base address for the store.</summary>
     public string Serve()
     {
-        _server ??= StandInServer.Start(Store);
+        // Started off the calling thread, which may be a UI thread that its continuations would wait for.
+        _server ??= Task.Run(() => StandInServer.Start(Store)).Result;
         return _server.Urls.First() + "/";
     }
 
@@ -55,7 +56,7 @@ public sealed class TestStore : IDisposable
 
     public void Dispose()
     {
-        _server?.StopAsync().GetAwaiter().GetResult();
+        if (_server != null) Task.Run(() => _server.StopAsync()).Wait();
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 }

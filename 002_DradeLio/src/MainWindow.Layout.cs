@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
@@ -136,6 +137,10 @@ public sealed partial class MainWindow
             (Button.MarginProperty, new Thickness(0, 8, 0, 0)),
             (Button.HorizontalContentAlignmentProperty, HorizontalAlignment.Center),
             (Button.VerticalContentAlignmentProperty, VerticalAlignment.Center)));
+        // Fluent paints a hovered button from its template; the main button keeps its own colours.
+        Styles.Add(MakeStyle(s => s.OfType<Button>().Class("main").Class(":pointerover").Template().OfType<ContentPresenter>(),
+            (ContentPresenter.BackgroundProperty, Gradient(new RelativePoint(0, 0, RelativeUnit.Relative), new RelativePoint(0, 1, RelativeUnit.Relative), Parchment, Gold)),
+            (ContentPresenter.ForegroundProperty, new SolidColorBrush(Color.Parse("#1a1206")))));
         Styles.Add(MakeStyle(s => s.OfType<Button>().Class("link"),
             (Button.BackgroundProperty, Brushes.Transparent),
             (Button.ForegroundProperty, new SolidColorBrush(Gold))));

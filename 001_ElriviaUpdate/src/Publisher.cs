@@ -138,7 +138,7 @@ public static class Publisher
             Reference(current);
             var history = Path.Combine(Path.GetDirectoryName(current)!, "history");
             if (Directory.Exists(history))
-                foreach (var old in Directory.EnumerateFiles(history, "*.json").OrderByDescending(p => p, StringComparer.Ordinal).Take(keepHistory))
+                foreach (var old in Directory.EnumerateFiles(history, "*.json").OrderByDescending(p => long.TryParse(Path.GetFileNameWithoutExtension(p), out var b) ? b : 0).Take(keepHistory))
                     Reference(old);
         }
 

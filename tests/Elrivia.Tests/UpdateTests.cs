@@ -141,14 +141,16 @@ public class UpdateTests
         using var t = new TestStore();
         var build = t.Dir("build");
         TestStore.Write(Path.Combine(build, "a.bin"), TestStore.Random(1000));
-        var first = t.Publish(build, 1);
+        var first = t.Publish(build, 9);
         TestStore.Write(Path.Combine(build, "a.bin"), TestStore.Random(1000));
-        t.Publish(build, 2);
+        t.Publish(build, 10);
 
-        Publisher.Rollback(t.Store, "alpha", "game", TestStore.Platform, 1);
+        Publisher.Rollback(t.Store, "alpha", "game", TestStore.Platform, 9);
         var source = new FolderSource(t.Store);
-        Assert.Equal(1, new Installer(source, t.Dir("x")).FetchManifestAsync("alpha", "game", TestStore.Platform, default).Result.Build);
+        Assert.Equal(9, new Installer(source, t.Dir("x")).FetchManifestAsync("alpha", "game", TestStore.Platform, default).Result.Build);
 
+        // The newest build in history is 10, not "9.json", the last name in text order.
+        Assert.Equal(0, Publisher.Prune(t.Store, 1, dryRun: false, null));
         var chunks = () => Directory.GetFiles(Path.Combine(t.Store, "chunks"), "*", SearchOption.AllDirectories).Length;
         Assert.True(Publisher.Prune(t.Store, 0, dryRun: true, null) > 0);
         Assert.Equal(2, chunks());

@@ -67,23 +67,24 @@ public sealed class LauncherEnv
 
     private Settings Load()
     {
+        Settings? settings = null;
         try
         {
             if (File.Exists(SettingsPath))
             {
-                var loaded = JsonSerializer.Deserialize<Settings>(File.ReadAllBytes(SettingsPath));
-                if (loaded != null)
-                {
-                    loaded.GameFolder = string.IsNullOrEmpty(loaded.GameFolder) ? Path.Combine(Home, "game") : loaded.GameFolder;
-                    return loaded;
-                }
+                settings = JsonSerializer.Deserialize<Settings>(File.ReadAllBytes(SettingsPath));
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
             Log("settings: " + ex.Message + " — using the defaults");
         }
-        return new Settings { GameFolder = Path.Combine(Home, "game") };
+        settings ??= new Settings();
+        if (string.IsNullOrEmpty(settings.GameFolder))
+        {
+            settings.GameFolder = Path.Combine(Home, "game");
+        }
+        return settings;
     }
 
     public void Save()
@@ -112,6 +113,7 @@ public sealed class Settings
 {
     public string Channel { get; set; } = "alpha";
 
+    /// <summary>Empty means HOME/game.</summary>
     public string GameFolder { get; set; } = "";
 
     public string UpdateUrl { get; set; } = "https://game-site.example/updates/";

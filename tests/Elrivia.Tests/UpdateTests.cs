@@ -105,9 +105,10 @@ public class UpdateTests
     }
 
     [Fact]
-    public void The_portable_P256_check_agrees_with_the_signer()
+    public void A_new_key_signs_and_the_portable_P256_check_agrees()
     {
         var (pem, key) = ManifestSigner.CreateKey();
+        Assert.Equal(key, ManifestSigner.PublicKeyOf(pem));
         var data = Encoding.UTF8.GetBytes("{\"build\":1}");
         var sig = Convert.FromBase64String(ManifestSigner.Sign(data, pem));
         Assert.True(P256.Verify(data, sig, Convert.FromBase64String(key)));

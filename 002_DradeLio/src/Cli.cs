@@ -64,9 +64,9 @@ public static class Cli
             var last = DateTime.MinValue;
             var progress = new Progress<Elrivia.Update.UpdateProgress>(p =>
             {
-                // Progress is printed at most once a second so the console is not flooded.
-                // Verifying reports are exempt from this limit and always print.
-                if ((DateTime.UtcNow - last).TotalSeconds < 1 && p.Stage != Elrivia.Update.UpdateStage.Verifying)
+                // Progress is printed at most once a second so the console is not flooded, but the
+                // Done stage, the last report, always prints.
+                if ((DateTime.UtcNow - last).TotalSeconds < 1 && p.Stage != Elrivia.Update.UpdateStage.Done)
                 {
                     return;
                 }

@@ -49,7 +49,16 @@ public sealed class TestStore : IDisposable
         File.WriteAllBytes(path, bytes);
     }
 
-    public static byte[] Random(int size) => System.Security.Cryptography.RandomNumberGenerator.GetBytes(size);
+    // Seeded afresh by each test's store, so a test chunks the same bytes on every run.
+    private static Random _bytes = new(1);
+    public TestStore() => _bytes = new(1);
+
+    public static byte[] Random(int size)
+    {
+        var bytes = new byte[size];
+        _bytes.NextBytes(bytes);
+        return bytes;
+    }
 
     private static string FindRoot(string dir) =>
         File.Exists(Path.Combine(dir, "Elrivia.slnx")) ? dir : FindRoot(Path.GetDirectoryName(dir.TrimEnd('/'))!);

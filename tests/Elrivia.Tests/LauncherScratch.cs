@@ -35,9 +35,12 @@ public sealed class LauncherScratch : IDisposable
     {
         var (stdout, stderr) = (Console.Out, Console.Error);
         var captured = new StringWriter();
-        Console.SetOut(captured);
-        Console.SetError(captured);
-        try { return (DradeLio.Program.Main(args), captured.ToString()); }
+        // --cli prints progress from the thread pool (Progress<T>), so a last line can still be
+        // written while the output is read: the synchronized writer's lock keeps the two apart.
+        var synced = TextWriter.Synchronized(captured);
+        Console.SetOut(synced);
+        Console.SetError(synced);
+        try { var code = DradeLio.Program.Main(args); lock (synced) return (code, captured.ToString()); }
         finally { Console.SetOut(stdout); Console.SetError(stderr); }
     }
 

@@ -182,8 +182,10 @@ namespace Elrivia.Update
             // (it is recorded, so this is knowing, not guessing).
             if (plan.Installed != null)
             {
-                // Ordinal comparison: paths differing only in case are different entries here.
-                var keep = new HashSet<string>(target.Files.Select(f => f.Path), StringComparer.Ordinal);
+                // Compared the way the platform compares file names: on Windows a path renamed only
+                // in case is the target's own file, which must not be deleted.
+                var keep = new HashSet<string>(target.Files.Select(f => f.Path),
+                    OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
                 foreach (var old in plan.Installed.Files)
                     if (!keep.Contains(old.Path) && File.Exists(Local(old.Path)))
                         plan.FilesToDelete.Add(old.Path);
@@ -420,11 +422,14 @@ namespace Elrivia.Update
                 progress?.Report(new(UpdateStage.Installing, ++done, total, f.Path));
             }
 
+            // The record is a copy of the target, so the caller's manifest is left as it was.
+            var record = Manifest.FromBytes(plan.Target.ToBytes());
             foreach (var del in plan.FilesToDelete)
             {
                 try { File.Delete(Local(del)); }
-                catch (IOException) { } // in use right now: the next update will find there is nothing left to say about it
-                catch (UnauthorizedAccessException) { }
+                // In use right now: it stays in the record, so the next update deletes it then.
+                catch (IOException) { record.Files.Add(plan.Installed!.Files.First(f => f.Path == del)); }
+                catch (UnauthorizedAccessException) { record.Files.Add(plan.Installed!.Files.First(f => f.Path == del)); }
                 // The cache entry goes even when the delete failed, so a file left behind is
                 // hashed again rather than trusted.
                 cache.Remove(del);
@@ -447,7 +452,7 @@ namespace Elrivia.Update
             SaveFileCache(cache);
             // The installed record is written after every file has moved, so it never names a
             // build whose files are not all in place.
-            WriteAtomic(Local(InstalledManifestFile), plan.Target.ToBytes());
+            WriteAtomic(Local(InstalledManifestFile), record.ToBytes());
             TryDeleteFolder(Local(StagingFolder));
             // Removed only after the record is saved; an earlier failure keeps the chunks for the
             // next attempt to resume from.

@@ -472,12 +472,10 @@ public static class LegacyLayout
 
                      + full.Substring(from.Length);
 
-        // A build that was never moved is still perfectly usable from where it is.
+        // A build or a staged download that was never moved is still perfectly usable from where it is.
 
-        if (!Directory.Exists(mapped) && Directory.Exists(full)) return path;
+        if (!Path.Exists(mapped) && Path.Exists(full)) return path;
 
-        // A file path is checked only as a directory, so a file path under the old home is always
-        // re-aimed.
         return mapped;
 
     }

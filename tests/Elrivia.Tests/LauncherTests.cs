@@ -91,6 +91,8 @@ public class LauncherTests
         Assert.True(File.Exists(Path.Combine(s.Home, "games", "main", "KeystoneKingdoms.x86_64")));
         Assert.True(File.Exists(Path.Combine(legacy, "KeystoneLauncher")));
         Assert.Equal(Path.Combine(legacy, "KeystoneLauncher"), env.LegacyLauncherPath);
+        // A file that stayed in the old home is found where it is, like a build that was not moved.
+        Assert.Equal(env.LegacyLauncherPath, LegacyLayout.Rebase(env.LegacyLauncherPath, legacy, env.Home));
         Assert.Contains("games/main", File.ReadAllText(Path.Combine(s.Home, "settings.json")).Replace('\\', '/'));
     }
 

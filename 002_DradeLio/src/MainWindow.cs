@@ -288,7 +288,8 @@ public sealed partial class MainWindow : Window
             SetMode(Mode.Busy, fullVerify ? "Verifying game files…" : "Checking game files…", "");
             _plan = await _installer.PlanAsync(_manifest, fullVerify, Reporter(), _cts.Token);
         }
-        catch (OperationCanceledException) { return; }
+        // A cancelled check changed nothing on disk; Retry runs it again.
+        catch (OperationCanceledException) { SetMode(Mode.Retry, "Check cancelled", ""); return; }
         catch (Exception e)
         {
             _env.Log($"check: {e}");

@@ -33,6 +33,13 @@ public class WindowTests
         Assert.True(await Until(() => Texts(window).Contains("Ready to play")), string.Join(" | ", Texts(window)));
         Assert.True(File.Exists(Path.Combine(s.Game, "ElriviaOnline_Data", "level0.txt")));
 
+        // Cancel while the check is fetching the manifest: the button offers Retry, which checks again.
+        window.GetLogicalDescendants().OfType<Button>().First(b => (string?)b.Content == "Verify files").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        MainButton(window).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.True(await Until(() => (string?)MainButton(window).Content == "Retry"), string.Join(" | ", Texts(window)));
+        MainButton(window).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.True(await Until(() => (string?)MainButton(window).Content == "Play"), string.Join(" | ", Texts(window)));
+
         MainButton(window).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.True(await Until(() => File.Exists(Path.Combine(s.Game, "played.log"))));
         window.Close();

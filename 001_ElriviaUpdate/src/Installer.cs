@@ -428,8 +428,10 @@ namespace Elrivia.Update
             {
                 try { File.Delete(Local(del)); }
                 // In use right now: it stays in the record, so the next update deletes it then.
-                catch (IOException) { record.Files.Add(plan.Installed!.Files.First(f => f.Path == del)); }
-                catch (UnauthorizedAccessException) { record.Files.Add(plan.Installed!.Files.First(f => f.Path == del)); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    record.Files.Add(plan.Installed!.Files.First(f => f.Path == del));
+                }
                 // The cache entry goes even when the delete failed, so a file left behind is
                 // hashed again rather than trusted.
                 cache.Remove(del);

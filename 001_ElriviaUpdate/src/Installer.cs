@@ -474,7 +474,7 @@ namespace Elrivia.Update
                 Version = m.Version, Build = m.Build, VersionUrl = versionUrl, Launcher = launcherPath
             }, new JsonSerializerOptions { WriteIndented = true });
             WriteAtomic(Local(".elrivia/install.json"), json);
-            var legacy = Path.Combine(_root, ".keystone", "install.json");
+            var legacy = Local(LegacyMarkerFile);
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(legacy)!);
@@ -501,7 +501,7 @@ namespace Elrivia.Update
         /// <summary>Move entries renamed since the installed build into place, then repoint the
         /// installed record and the file cache at the new paths BEFORE anything is diffed, so an
         /// unchanged file is not taken for one to delete and one to download.</summary>
-        public List<(string Old, string New)> AdoptLegacyLayout(Manifest target)
+        public List<(string From, string To)> AdoptLegacyLayout(Manifest target)
         {
             EnsureState();
             var moved = LegacyLayout.AdoptRenamedEntries(_root, target.Files.Select(f => f.Path), Log);

@@ -17,7 +17,7 @@ public sealed class Manifest
 
 {
 
-    [JsonPropertyName("format")] public int Format { get; set; } = 1;
+    [JsonPropertyName("format")] public int Format { get; set; } = CurrentFormat;
 
     [JsonPropertyName("product")] public string Product { get; set; } = null!;
 

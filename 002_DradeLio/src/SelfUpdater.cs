@@ -105,7 +105,7 @@ public static class SelfUpdater
         }
         // Only a file name starting with the pre-rebrand name counts as a shim; any other copy
         // runs itself.
-        if (!Path.GetFileName(self).StartsWith("KeystoneLauncher", StringComparison.OrdinalIgnoreCase))
+        if (!Path.GetFileName(self).StartsWith(LegacyLayout.LegacyLauncherName, StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }

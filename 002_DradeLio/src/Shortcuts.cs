@@ -51,7 +51,7 @@ public static class Shortcuts
         var stale = Path.Combine(applications, "keystone-kingdoms.desktop");
         // The legacy entry is deleted only when it mentions the old launcher, so an unrelated file
         // with that name is left alone.
-        if (File.Exists(stale) && File.ReadAllText(stale).Contains("KeystoneLauncher"))
+        if (File.Exists(stale) && File.ReadAllText(stale).Contains(Elrivia.Update.LegacyLayout.LegacyLauncherName))
         {
             File.Delete(stale);
         }
